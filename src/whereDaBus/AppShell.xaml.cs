@@ -4,7 +4,6 @@ using Android.OS;
 #endif
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
-using CommunityToolkit.Maui.Extensions;
 using whereDaBus.Controls;
 using whereDaBus.Services;
 using whereDaBus.Views;

@@ -146,6 +146,8 @@ namespace whereDaBus.ViewModels
 
         public String Version { get; set; }
 
+        public string StopJsonVersion => app != null ? app.StopJsonVersion : string.Empty;
+
         public ICommand CheckNowCommand { get; }
         public ICommand BackupCommand { get; }
         public ICommand RestoreCommand { get; }
@@ -164,7 +166,10 @@ namespace whereDaBus.ViewModels
                     // Stop data is downloaded only after the user picks "Update now". The result
                     // chooses between app's success and failure messages.
                     if (await download.DownloadStopData() == true)
+                    {
+                        OnPropertyChanged(nameof(StopJsonVersion));
                         await Application.Current.MainPage?.DisplayAlert("Finished", app.UPDATESTOP_MSG_GOOD, "Ok");
+                    }
                     else
                         await Application.Current.MainPage?.DisplayAlert("Error", app.UPDATESTOP_MSG_BAD, "Ok");
                 }

@@ -94,6 +94,7 @@ public partial class SearchStops : ContentPage
             Lon = stopHit.Lon.ToString()
         };
 
+        app.RequestedStop = myRequestedStop;
         WeakReferenceMessenger.Default.Send(new RequestedStopMessage(myRequestedStop));
 
         findStop.SelectedItem = null;

@@ -10,8 +10,6 @@ using Microsoft.Maui.Controls.Platform;
 using System;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.ApplicationModel;
-using CommunityToolkit.Maui.Core.Primitives;
-using CommunityToolkit.Maui.Alerts;
 using System.Dynamic;
 
 namespace whereDaBus.Views;
@@ -167,6 +165,8 @@ public partial class StopArrivals : ContentPage
         ThisArrivalList.BackgroundColor = Colors.White;
         ThisArrivalList.Margin = new Thickness(6, 1, 2, 1);
         ThisArrivalList.ItemTemplate = new DataTemplate(CreateArrivalCell);
+        ThisArrivalList.IsPullToRefreshEnabled = true;
+        ThisArrivalList.Refreshing += ThisArrivalList_Refreshing;
         mainGrid.Children.Add(ThisArrivalList);
 
         // Refresh progress and arrival reminder notice

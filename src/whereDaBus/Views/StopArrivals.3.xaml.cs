@@ -8,6 +8,11 @@ namespace whereDaBus.Views
 {
 	public partial class StopArrivals : ContentPage
 	{
+		/// <summary>
+		/// Makes one row of the arrivals list from the dl template.
+		/// </summary>
+		private object CreateArrivalCell() => new dl().LoadDataTemplate();
+
 		private sealed partial class dl
 		{
 			/// <summary>

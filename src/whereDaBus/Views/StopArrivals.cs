@@ -232,6 +232,7 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 		MainThread.InvokeOnMainThreadAsync(async delegate
 		{
 			await ProcessStops();
+			ThisArrivalList.EndRefresh();
 		});
 	}
 

@@ -325,7 +325,7 @@ public partial class StopArrivals : ContentPage
     public async void GetWeather()
     {
         string weatherJSON = "";
-        var weatherUrl = new Uri(weatherURL);
+        var weatherUrl = ServerSetting.Resolve(weatherURL);
         try
         {
             weatherJSON = await _clientWeather.GetStringAsync(weatherUrl);
@@ -488,7 +488,7 @@ public partial class StopArrivals : ContentPage
         string resultString = string.Empty;
         // PreviewInterval is in minutes and defaults to 30 when there is no app instance.
         string stopStr = app != null ? $"&PreviewInterval={app.ArrivalTimeframeValue}" : "&PreviewInterval=30";
-        var realTimeUrl = new Uri(app != null ? LiveDatURL + app.RequestedStop.StopNumber + stopStr : LiveDatURL + DEF_STOP_ID + stopStr);
+        var realTimeUrl = ServerSetting.Resolve(app != null ? LiveDatURL + app.RequestedStop.StopNumber + stopStr : LiveDatURL + DEF_STOP_ID + stopStr);
 
         try
         {

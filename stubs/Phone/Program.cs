@@ -1,0 +1,37 @@
+// Stand-in for the phone: starts the app from MauiProgram and plays the phone's part. Touch
+// commands come one a line from standard input; after each the screen is printed.
+//   dotnet run --project stubs/Phone -- [--data FOLDER] [--ios]
+using Microsoft.Maui.Devices;
+using StandIn;
+
+var data = args.SkipWhile(a => a != "--data").Skip(1).FirstOrDefault() ?? Path.Combine(Environment.CurrentDirectory, ".phone");
+var phone = new PhoneHost(data, args.Contains("--ios") ? DevicePlatform.iOS : DevicePlatform.Android);
+var screen = new Screen(phone);
+
+phone.Run(whereDaBus.MauiProgram.CreateMauiApp, async () =>
+{
+    Console.WriteLine(Screen.Help);
+    while (true)
+    {
+        await Settle();
+        Console.Write(screen.Text());
+        var line = await Task.Run(Console.ReadLine);
+        if (line is null) break;
+        if (line.Trim() == "") continue;
+        Console.WriteLine($"> {line}");
+        try
+        {
+            if (!await screen.Do(line)) break;
+        }
+        catch (Exception e)
+        {
+            Console.WriteLine($"[phone] cannot do that: {e.Message}");
+        }
+    }
+});
+
+// Lets the app work for a moment, or until it shows an alert.
+async Task Settle()
+{
+    for (var i = 0; i < 30 && phone.Pending.Count == 0; i++) await Task.Delay(50);
+}
