@@ -31,6 +31,13 @@ public sealed class FeedServer : IDisposable
 
     public string BaseUrl { get; }
 
+    readonly List<string> _requests = new();
+
+    /// <summary>
+    /// How many requests so far had a path and query holding the text.
+    /// </summary>
+    public int Served(string text) { lock (_requests) return _requests.Count(r => r.Contains(text)); }
+
     public void Dispose() => _listener.Close();
 
     async Task Serve()
@@ -40,6 +47,7 @@ public sealed class FeedServer : IDisposable
             HttpListenerContext context;
             try { context = await _listener.GetContextAsync(); }
             catch (Exception) { return; }
+            lock (_requests) _requests.Add(context.Request.Url!.PathAndQuery);
             var (status, body) = Answer(context.Request);
             var bytes = Encoding.UTF8.GetBytes(body);
             context.Response.StatusCode = status;
