@@ -68,4 +68,183 @@ public class ArrivalsTests
             Assert.Matches(@"S3 \| Somewhere \| 1100 \| 1: \| 15 \| min\n", text);
         }, server: server.BaseUrl, prefs: [("styleChoice", true), ("spotterEnabled", true), ("arrivalTimeframe", 90)]);
     }
+
+    [Fact]
+    public void Arrivals_reload_when_the_countdown_ends_on_resume_on_screen_on_and_on_pull_but_not_once_left()
+    {
+        OnPhone.Run(async (phone, screen) =>
+        {
+            int Loads() => OnPhone.Server.Served("MonitoringRef=13339");
+            async Task Reloads(Func<Task> action, int timeoutMs = 10000)
+            {
+                var loads = Loads();
+                await action();
+                await PhoneHost.Until(() => Loads() > loads, timeoutMs);
+            }
+            await screen.Shows("Mitcham Square");
+            await Reloads(async () => await screen.Shows("[refresh 10 %]"), 35000);
+            await Reloads(async () => phone.Resume());
+            await Reloads(() => screen.Do("screen on"));
+            var list = phone.Shell.CurrentPage.FindByName<ListView>("ThisArrivalList");
+            await Reloads(() => screen.Do("pull"));
+            await PhoneHost.Until(() => !list.IsRefreshing);
+
+            var ticks = 0;
+            WeakReferenceMessenger.Default.Register<RefreshCountdownMessage>(this, (r, m) => ticks++);
+            await screen.Do("tab Search");
+            await Task.Delay(2500);
+            Assert.Equal(0, ticks);
+        });
+    }
+
+    [Fact]
+    public void Route_options_hide_a_route_clear_the_filters_and_show_the_bus_on_the_map()
+    {
+        OnPhone.Run(async (phone, screen) =>
+        {
+            var text = await screen.Shows("Marion Centre");
+            async Task Options(string route, string option)
+            {
+                var rows = screen.Text().Split('\n');
+                await screen.Do("row " + rows.First(r => r.Contains($". {route} |")).Split('.')[0]);
+                await phone.Answer("Route options", option);
+            }
+            await Options("G10", "Hide this route");
+            await phone.Answer("Hide G10 from view?", "Yes");
+            await PhoneHost.Until(() => ((App)phone.App).MyHiddenRoutes.Contains("G10"));
+            await screen.Do("pull");
+            await PhoneHost.Until(() => !screen.Text().Contains("G10") && screen.Text().Contains("Mitcham Square"));
+
+            await Options("H30", "Clear filters");
+            await phone.Answer("G10", "Clear list?");
+            await PhoneHost.Until(() => !((App)phone.App).MyHiddenRoutes.Contains("G10"));
+            await screen.Do("pull");
+            await screen.Shows("Marion Centre");
+
+            await Options("M44", "Show on map");
+            await phone.Answer("The location of M44 has not been provided", "Ok");
+            await Options("G10", "Show on map");
+            await screen.Shows("-- Arrivals  My Stops  [Map]");
+            Assert.Equal("G10", ((App)phone.App).ShowBus.BusNumber);
+            Assert.Equal(-34.924722, ((App)phone.App).ShowBus.BusLat);
+            phone.Loop.Errors.Clear();   // the map's location permission cannot be had on net10.0
+        });
+    }
+
+    static async Task Options(PhoneHost phone, Screen screen, string route, string option)
+    {
+        var rows = (await screen.Shows($". {route} |")).Split('\n');
+        await screen.Do("row " + rows.First(r => r.Contains($". {route} |")).Split('.')[0]);
+        await phone.Answer("Route options", option);
+    }
+
+    const string Banner = "Arrival Reminder running, tap to cancel";
+
+    static Android.App.AlarmManager Alarms(PhoneHost phone) => (Android.App.AlarmManager)phone.AndroidContext.GetSystemService("alarm")!;
+
+    static Android.App.NotificationManager Notifications(PhoneHost phone) => (Android.App.NotificationManager)phone.AndroidContext.GetSystemService("notification")!;
+
+    [Fact]
+    public void Reminder_alerts_in_the_app_and_posts_a_notification_at_its_time()
+    {
+        using var server = Due(("R1", 70 / 60d, 0));
+        OnPhone.Run(async (phone, screen) =>
+        {
+            await Options(phone, screen, "R1", "1 min alarm");
+            await screen.Shows(Banner);
+            Assert.Equal(1, Alarms(phone).Pending);
+            await phone.Answer("The R1 will arrive in 1 minute(s)", "Dismiss");
+            await PhoneHost.Until(() => Notifications(phone).Posted.Count == 1);
+            Assert.Equal("R1 is arriving in 1 min", Notifications(phone).Posted[101110].Text);
+            Assert.DoesNotContain(Banner, screen.Text());
+        }, server: server.BaseUrl);
+    }
+
+    [Fact]
+    public void Reminder_is_refused_too_late_or_beyond_30_minutes_and_cancelled_from_the_banner()
+    {
+        using var server = Due(("R3", 3, 0), ("R38", 38, 0), ("R20", 20, 0));
+        OnPhone.Run(async (phone, screen) =>
+        {
+            await Options(phone, screen, "R3", "Set arrival alarm");
+            await phone.Answer("There is less than 5 minutes until this arrival", "Ok");
+            await Options(phone, screen, "R38", "Set arrival alarm");
+            await phone.Answer("Alarms must be within 30 minutes of arrival", "Ok");
+            Assert.DoesNotContain(Banner, screen.Text());
+
+            await Options(phone, screen, "R20", "Set arrival alarm");
+            await screen.Shows(Banner);
+            await screen.Do("banner");
+            await phone.Answer("This will cancel the arrival reminder for R20", "Yes");
+            await PhoneHost.Until(() => Alarms(phone).Pending == 0);
+            Assert.DoesNotContain(Banner, screen.Text());
+            await Options(phone, screen, "R20", "Set arrival alarm");
+            await screen.Shows(Banner);
+            await Options(phone, screen, "R20", "❌ Cancel reminder alarm");
+            await phone.Answer("Cancel arrival reminder?", "Yes");
+            await PhoneHost.Until(() => Alarms(phone).Pending == 0 && !screen.Text().Contains(Banner));
+        }, server: server.BaseUrl);
+    }
+
+    [Fact]
+    public void Weather_icon_follows_the_forecast_shows_its_summary_and_hides_on_failure()
+    {
+        OnPhone.Run(async (phone, screen) =>
+        {
+            await screen.Shows("[cloudsun.png]");
+            await screen.Do("weather");
+            await phone.Answer("Min: 15c\nMax: 27c\n\nFew Clouds", "Close");
+        });
+        using var server = OnPhone.ServerWith("weather.json", "{}");
+        OnPhone.Run(async (phone, screen) =>
+        {
+            await screen.Shows("Mitcham Square");
+            Assert.False(phone.Shell.CurrentPage.FindByName<ImageButton>("weatherIcon").IsVisible);
+        }, server: server.BaseUrl);
+    }
+
+    [Fact]
+    public void Hidden_routes_are_left_out_listed_by_the_filter_icon_and_cleared_there()
+    {
+        OnPhone.Run(async (phone, screen) =>
+        {
+            var text = await screen.Shows("Mitcham Square");
+            Assert.DoesNotContain("G10", text);
+            Assert.DoesNotContain("M44", text);
+            await screen.Do("filter");
+            await phone.Answer("'Hidden routes': G10\nM44", "Clear list?");
+            await PhoneHost.Until(() => ((App)phone.App).MyHiddenRoutes == "{\"Routes\":[]}");
+            await screen.Do("filter");
+            await phone.Answer("No routes hidden from view", "Ok");
+        }, prefs: [("hiddenRoutes", "{\"Routes\":[{\"RouteNumber\":\"G10\"},{\"RouteNumber\":\"M44\"}]}")]);
+    }
+
+    [Fact]
+    public void Feed_errors_retry_twice_then_alert_and_no_visits_offer_the_timetable()
+    {
+        OnPhone.Run(async (phone, screen) =>
+        {
+            await phone.Answer("There is a network error", "OK");
+            Assert.Equal(3, OnPhone.Server.Served("MonitoringRef=X1&"));
+        }, prefs: [OnPhone.Saved(("X1", "Nowhere", 1))]);
+        OnPhone.Run(async (phone, screen) =>
+        {
+            await phone.Answer("'No real-time data': This stop has no live arrivals", "Yes");
+            Assert.Equal(3, OnPhone.Server.Served("MonitoringRef=12151&"));
+            await PhoneHost.Until(() => phone.Launched.Any(u => u.ToString() == "http://www.adelaidemetro.com.au/stops/view/12151"));
+            Assert.Contains("No live data for 12151", screen.Text());
+        }, prefs: [OnPhone.Saved(("12151", "H2 Grenfell St", 1))]);
+        OnPhone.Run(async (phone, screen) =>
+            await phone.Answer("'Data Error': No information was received", "OK"),
+            server: "http://127.0.0.1:9/");
+    }
+
+    [Fact]
+    public void Stop_choice_takes_the_AM_stop_before_noon_the_PM_stop_from_noon_else_the_first_saved()
+    {
+        var saved = OnPhone.Saved(("12150", "G2 Grenfell St", 2), ("13339", "F2 Grenfell St", 1));
+        OnPhone.Run(async (phone, screen) => await screen.Shows("G2 Grenfell St\n12150"), prefs: [saved]);
+        var expected = DateTime.Now.Hour < 12 ? "G2 Grenfell St\n12150" : "F2 Grenfell St\n13339";
+        OnPhone.Run(async (phone, screen) => await screen.Shows(expected), prefs: [saved, ("amStop", "12150"), ("pmStop", "13339")]);
+    }
 }
