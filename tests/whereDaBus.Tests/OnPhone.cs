@@ -41,7 +41,14 @@ public static class OnPhone
     /// </summary>
     public static async Task<string> Shows(this Screen screen, string text, int timeoutMs = 10000)
     {
-        await PhoneHost.Until(() => screen.Text().Contains(text), timeoutMs);
+        try
+        {
+            await PhoneHost.Until(() => screen.Text().Contains(text), timeoutMs);
+        }
+        catch (TimeoutException)
+        {
+            Assert.Fail($"the screen never showed '{text}':\n{screen.Text()}");
+        }
         return screen.Text();
     }
 
@@ -50,10 +57,12 @@ public static class OnPhone
     /// </summary>
     public static async Task<string> Answer(this PhoneHost phone, string text, string button)
     {
-        await PhoneHost.Until(() => phone.Pending.Count > 0);
+        await PhoneHost.Until(() => phone.Pending.Count > 0 || phone.Loop.Errors.Count > 0);
+        Assert.Empty(phone.Loop.Errors);
         var dialog = phone.Pending[0].ToString();
         Assert.Contains(text, dialog);
         phone.Answer(button);
+        await Task.Delay(100);   // the app acts on the answer
         return dialog;
     }
 

@@ -320,9 +320,7 @@ public partial class SavedStops : ContentPage
     }
     void OnDragStarting(object sender, DragStartingEventArgs e)
     {
-        if (sender is DragGestureRecognizer gesture &&
-           gesture.Parent is Grid grid &&
-           grid.BindingContext is Stop stop)
+        if (sender is Grid grid && grid.BindingContext is Stop stop)
         {
             _draggedStop = stop;
             e.Data.Properties["Stop"] = stop;
@@ -337,9 +335,7 @@ public partial class SavedStops : ContentPage
         // it is ignored.
         if (_draggedStop == null) return;
 
-        if (sender is DropGestureRecognizer gesture &&
-            gesture.Parent is Grid grid &&
-            grid.BindingContext is Stop targetStop)
+        if (sender is Grid grid && grid.BindingContext is Stop targetStop)
         {
             // The indexes come from the underlying collection, not from the sorted ItemsSource. If
             // the two orders differ, the move lands on the collection's order.
