@@ -48,7 +48,10 @@ public sealed class FeedServer : IDisposable
             try { context = await _listener.GetContextAsync(); }
             catch (Exception) { return; }
             lock (_requests) _requests.Add(context.Request.Url!.PathAndQuery);
-            var (status, body) = Answer(context.Request);
+            int status;
+            string body;
+            try { (status, body) = Answer(context.Request); }
+            catch (Exception e) { (status, body) = (500, e.Message); }
             var bytes = Encoding.UTF8.GetBytes(body);
             context.Response.StatusCode = status;
             context.Response.ContentType = body.StartsWith('{') ? "application/json" : "text/plain";
