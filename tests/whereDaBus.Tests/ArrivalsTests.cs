@@ -102,28 +102,22 @@ public class ArrivalsTests
     {
         OnPhone.Run(async (phone, screen) =>
         {
-            var text = await screen.Shows("Marion Centre");
-            async Task Options(string route, string option)
-            {
-                var rows = screen.Text().Split('\n');
-                await screen.Do("row " + rows.First(r => r.Contains($". {route} |")).Split('.')[0]);
-                await phone.Answer("Route options", option);
-            }
-            await Options("G10", "Hide this route");
+            await screen.Shows("Marion Centre");
+            await Options(phone, screen, "G10", "Hide this route");
             await phone.Answer("Hide G10 from view?", "Yes");
             await PhoneHost.Until(() => ((App)phone.App).MyHiddenRoutes.Contains("G10"));
             await screen.Do("pull");
             await PhoneHost.Until(() => !screen.Text().Contains("G10") && screen.Text().Contains("Mitcham Square"));
 
-            await Options("H30", "Clear filters");
+            await Options(phone, screen, "H30", "Clear filters");
             await phone.Answer("G10", "Clear list?");
             await PhoneHost.Until(() => !((App)phone.App).MyHiddenRoutes.Contains("G10"));
             await screen.Do("pull");
             await screen.Shows("Marion Centre");
 
-            await Options("M44", "Show on map");
+            await Options(phone, screen, "M44", "Show on map");
             await phone.Answer("The location of M44 has not been provided", "Ok");
-            await Options("G10", "Show on map");
+            await Options(phone, screen, "G10", "Show on map");
             await screen.Shows("-- Arrivals  My Stops  [Map]");
             Assert.Equal("G10", ((App)phone.App).ShowBus.BusNumber);
             Assert.Equal(-34.924722, ((App)phone.App).ShowBus.BusLat);
