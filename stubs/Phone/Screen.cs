@@ -63,7 +63,7 @@ public sealed class Screen(PhoneHost phone)
                 _controls.Add(picker);
                 return;
             case ProgressBar bar:
-                text.AppendLine($"[refresh {bar.Progress:P0}]");
+                text.AppendLine($"[refresh {bar.Progress * 100:0}%]");
                 return;
             case ListView list:
                 var cells = list.TemplatedItems;

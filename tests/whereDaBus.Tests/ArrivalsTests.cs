@@ -82,7 +82,7 @@ public class ArrivalsTests
                 await PhoneHost.Until(() => Loads() > loads, timeoutMs);
             }
             await screen.Shows("Mitcham Square");
-            await Reloads(async () => await screen.Shows("[refresh 10 %]"), 35000);
+            await Reloads(async () => await screen.Shows("[refresh 10%]"), 35000);
             await Reloads(async () => phone.Resume());
             await Reloads(() => screen.Do("screen on"));
             var list = phone.Shell.CurrentPage.FindByName<ListView>("ThisArrivalList");
@@ -141,7 +141,7 @@ public class ArrivalsTests
     [Fact]
     public void Reminder_alerts_in_the_app_and_posts_a_notification_at_its_time()
     {
-        using var server = Due(("R1", 70 / 60d, 0));
+        using var server = Due(("R1", 66 / 60d, 0));
         OnPhone.Run(async (phone, screen) =>
         {
             await Options(phone, screen, "R1", "1 min alarm");
