@@ -67,14 +67,14 @@ namespace Android.Content
         {
             if (!_services.TryGetValue(name, out var service))
             {
-                service = name switch
+                object? created = name switch
                 {
                     AlarmService => new Android.App.AlarmManager(this),
                     NotificationService => new Android.App.NotificationManager(),
-                    _ => null!
+                    _ => null
                 };
-                if (service is null) return null;
-                _services[name] = service;
+                if (created != null) _services[name] = created;
+                return created;
             }
             return service;
         }

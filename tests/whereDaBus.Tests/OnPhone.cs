@@ -21,8 +21,7 @@ public static class OnPhone
     {
         Environment.SetEnvironmentVariable("WHEREDABUS_SERVER", server ?? Server.BaseUrl);
         var phone = new PhoneHost(dataDir ?? Directory.CreateTempSubdirectory("phone").FullName, platform ?? DevicePlatform.Android);
-        foreach (var (key, value) in prefs ?? [])
-            typeof(FilePreferences).GetMethod("Set")!.MakeGenericMethod(value.GetType()).Invoke(phone.Preferences, [key, value, null]);
+        foreach (var (key, value) in prefs ?? []) phone.Preferences.Set(key, value);
         phone.Run(whereDaBus.MauiProgram.CreateMauiApp, () => script(phone, new Screen(phone)));
         Assert.Empty(phone.Loop.Errors);
     }
