@@ -1,17 +1,20 @@
 // Stand-in for the phone that runs the app: it starts MauiProgram's app with no platform, on one
 // UI thread, gives Essentials its OS services (preferences kept in a file in the phone's data
-// folder, app info, device info, connectivity, launcher, file system), gives each element a no-op
+// folder, app info, device info, connectivity, launcher, file system, the phone's position), plays
+// the OS's location permission and iOS's tracking prompt as alerts, gives each element a no-op
 // handler so alerts and action sheets reach the phone, makes Shell tab pages when they show, and
 // keeps the alerts waiting for an answer.
 using System.Collections.Concurrent;
 using System.Reflection;
 using CommunityToolkit.Mvvm.Messaging;
+using HarmonyLib;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Devices;
+using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Hosting;
@@ -42,6 +45,8 @@ public sealed class PhoneHost(string dataDir, DevicePlatform platform)
     public List<Dialog> Shown { get; } = new();
     public List<Dialog> Pending { get; } = new();
     public Android.Content.Context AndroidContext { get; } = new();
+    public Location Position { get; set; } = new(-34.9285, 138.6007);
+    public PermissionStatus LocationPermission { get; private set; } = PermissionStatus.Unknown;
     public Application App { get; private set; } = null!;
     public Window Window { get; private set; } = null!;
     public Shell Shell => (Shell)Window.Page!;
@@ -56,6 +61,10 @@ public sealed class PhoneHost(string dataDir, DevicePlatform platform)
         WeakReferenceMessenger.Default.Reset();          // a new process: no recipients from an earlier start
         Android.App.Application.Context = AndroidContext;
         AppTrackingTransparency.ATTrackingManager.TrackingAuthorizationStatus = default;
+        AppTrackingTransparency.ATTrackingManager.AskUser = async () => AppTrackingTransparency.ATTrackingManager.UserAnswer =
+            await Show("Allow whereDaBus to track your activity across other companies' apps and websites?", "Ask App Not to Track", "Allow") == "Allow"
+                ? AppTrackingTransparency.ATTrackingManagerAuthorizationStatus.Authorized : AppTrackingTransparency.ATTrackingManagerAuthorizationStatus.Denied;
+        LocationPrompt.Install(this);
         InstallEssentials();
         DependencyService.Register<IFontNamedSizeService, FontSizes>();
         DispatcherProvider.SetCurrent(Loop);
@@ -86,6 +95,12 @@ public sealed class PhoneHost(string dataDir, DevicePlatform platform)
         Pending.Add(dialog);
         return dialog.Result.Task;
     }
+
+    /// <summary>
+    /// The OS's location prompt; its answer stands for the rest of this run.
+    /// </summary>
+    internal async Task<PermissionStatus> AskLocation() => LocationPermission =
+        await Show("Allow whereDaBus to use this phone's location?", "Allow", "Don't allow") == "Allow" ? PermissionStatus.Granted : PermissionStatus.Denied;
 
     /// <summary>
     /// Answers the first alert on show with one of its buttons.
@@ -138,11 +153,47 @@ public sealed class PhoneHost(string dataDir, DevicePlatform platform)
             return Task.FromResult(true);
         }))));
         Set(typeof(FileSystem), Fake.Of<IFileSystem>(("AppDataDirectory", DataDir), ("CacheDirectory", DataDir)));
+        Set(typeof(Geolocation), Fake.Of<IGeolocation>(("GetLocationAsync", (Func<object?[], object?>)(_ => Task.FromResult<Location?>(Position)))));
     }
 
     // Essentials' static facades keep their implementation in a private static field, set by internal SetDefault/SetCurrent.
     static void Set(Type api, object? impl) =>
         (api.GetMethod("SetDefault", BindingFlags.NonPublic | BindingFlags.Static) ?? api.GetMethod("SetCurrent", BindingFlags.NonPublic | BindingFlags.Static)!).Invoke(null, [impl]);
+}
+
+/// <summary>
+/// The location permission as the OS gives it: Essentials' Permissions always throw on plain
+/// net10.0, so their check and request for LocationWhenInUse are patched to answer from the phone.
+/// </summary>
+static class LocationPrompt
+{
+    static PhoneHost? _phone;
+
+    public static void Install(PhoneHost phone)
+    {
+        if (_phone is null)
+        {
+            var harmony = new Harmony("StandIn.Phone");
+            var permission = typeof(Permissions.BasePlatformPermission);
+            harmony.Patch(permission.GetMethod(nameof(Permissions.BasePlatformPermission.CheckStatusAsync)), prefix: new HarmonyMethod(typeof(LocationPrompt), nameof(Check)));
+            harmony.Patch(permission.GetMethod(nameof(Permissions.BasePlatformPermission.RequestAsync)), prefix: new HarmonyMethod(typeof(LocationPrompt), nameof(Request)));
+        }
+        _phone = phone;
+    }
+
+    static bool Check(Permissions.BasePlatformPermission __instance, ref Task<PermissionStatus> __result)
+    {
+        if (__instance is not Permissions.LocationWhenInUse) return true;
+        __result = Task.FromResult(_phone!.LocationPermission);
+        return false;
+    }
+
+    static bool Request(Permissions.BasePlatformPermission __instance, ref Task<PermissionStatus> __result)
+    {
+        if (__instance is not Permissions.LocationWhenInUse) return true;
+        __result = _phone!.AskLocation();
+        return false;
+    }
 }
 
 /// <summary>

@@ -1,11 +1,18 @@
 // Stand-in for the phone: starts the app from MauiProgram and plays the phone's part. Touch
 // commands come one a line from standard input; after each the screen is printed.
-//   dotnet run --project stubs/Phone -- [--data FOLDER] [--ios]
+//   dotnet run --project stubs/Phone -- [--data FOLDER] [--ios] [--at LAT,LON]
+using System.Globalization;
 using Microsoft.Maui.Devices;
+using Microsoft.Maui.Devices.Sensors;
 using StandIn;
 
 var data = args.SkipWhile(a => a != "--data").Skip(1).FirstOrDefault() ?? Path.Combine(Environment.CurrentDirectory, ".phone");
 var phone = new PhoneHost(data, args.Contains("--ios") ? DevicePlatform.iOS : DevicePlatform.Android);
+if (args.SkipWhile(a => a != "--at").Skip(1).FirstOrDefault() is string at)
+{
+    var latLon = at.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+    phone.Position = new Location(latLon[0], latLon[1]);
+}
 var screen = new Screen(phone);
 
 phone.Run(whereDaBus.MauiProgram.CreateMauiApp, async () =>

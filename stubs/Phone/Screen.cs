@@ -1,10 +1,15 @@
-// Stand-in for the phone's screen and touch: prints the page on show as text, and turns typed
-// commands into taps, typing, picks, drags and the back button on that page.
+// Stand-in for the phone's screen and touch: prints the page on show as text (a map as its region,
+// pins and lines), and turns typed commands into taps, typing, picks, drags, pin taps and the back
+// button on that page; a line that is a button of the alert on show answers it.
 using System.Collections;
 using System.Reflection;
 using System.Text;
 using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.Maps;
+using Microsoft.Maui.Devices.Sensors;
 using Microsoft.Maui.Graphics;
+using Plugin.MauiMTAdmob.Controls;
+using whereDaBus.Controls;
 
 namespace StandIn;
 
@@ -14,6 +19,7 @@ public sealed class Screen(PhoneHost phone)
 
     readonly List<View> _controls = new();
     readonly List<View> _rows = new();
+    readonly List<MapPin> _pins = new();
 
     Page? Page => phone.Shell.CurrentPage;
 
@@ -24,6 +30,7 @@ public sealed class Screen(PhoneHost phone)
     {
         _controls.Clear();
         _rows.Clear();
+        _pins.Clear();
         var text = new StringBuilder();
         var title = phone.Shell.FindByName<Label>("TitleLabel")?.Text;
         var filter = phone.Shell.FindByName<ImageButton>("filterIcon");
@@ -59,8 +66,20 @@ public sealed class Screen(PhoneHost phone)
                 text.AppendLine($"[stepper {Control(stepper)}: {stepper.Value}]");
                 return;
             case Picker picker:
-                text.AppendLine($"[picker {picker.Title}: {picker.SelectedItem}]");
+                text.AppendLine($"[picker {picker.Title}: {(picker.SelectedItem is null ? "" : $"{picker.SelectedItem} ")}({string.Join("/", picker.Items)})]");
                 _controls.Add(picker);
+                return;
+            case MTAdView:
+                text.AppendLine("[ad]");
+                return;
+            case MapEx map:
+                if (map.VisibleRegion is { } region) text.AppendLine($"[map centre {At(region.Center)}, radius {region.Radius.Meters:0} m]");
+                foreach (var pin in map.CustomPins)
+                {
+                    _pins.Add(pin);
+                    text.AppendLine($"{_pins.Count}. {string.Join(" | ", new[] { pin.StopNumber, pin.StopName, $"({pin.IconSrc})" }.Where(p => p != ""))}");
+                }
+                foreach (var line in map.MapElements.OfType<Polyline>()) text.AppendLine($"[line {At(line.Geopath[0])} to {At(line.Geopath[^1])}]");
                 return;
             case ProgressBar bar:
                 text.AppendLine($"[refresh {bar.Progress * 100:0}%]");
@@ -102,6 +121,8 @@ public sealed class Screen(PhoneHost phone)
     static IEnumerable<Element> Descendants(Element element) =>
         ((IVisualTreeElement)element).GetVisualChildren().OfType<Element>().SelectMany(c => Descendants(c).Prepend(c));
 
+    static string At(Location location) => FormattableString.Invariant($"{location.Latitude},{location.Longitude}");
+
     static string Source(ImageSource? source) => source is FileImageSource file ? file.File : "";
 
     static Color? Background(Element? element)
@@ -119,6 +140,11 @@ public sealed class Screen(PhoneHost phone)
     public async Task<bool> Do(string line)
     {
         Text();
+        if (phone.Pending.FirstOrDefault()?.Buttons.Any(b => b.Equals(line.Trim(), StringComparison.OrdinalIgnoreCase)) == true)
+        {
+            phone.Answer(line.Trim());
+            return true;
+        }
         var words = line.Trim().Split(' ', 2);
         var arg = words.Length > 1 ? words[1].Trim() : "";
         switch (words[0].ToLowerInvariant())
@@ -134,7 +160,8 @@ public sealed class Screen(PhoneHost phone)
                 break;
             case "row":
                 var n = int.Parse(arg) - 1;
-                if (Find<ListView>(_ => true, mustExist: false) is ListView listView) listView.NotifyRowTapped(n, null);
+                if (_pins.Count > 0) _pins[n].OnPinClicked();
+                else if (Find<ListView>(_ => true, mustExist: false) is ListView listView) listView.NotifyRowTapped(n, null);
                 else Tap(_rows[n]);
                 break;
             case "delete" or "edit":

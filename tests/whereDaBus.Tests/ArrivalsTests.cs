@@ -118,10 +118,12 @@ public class ArrivalsTests
             await Options(phone, screen, "M44", "Show on map");
             await phone.Answer("The location of M44 has not been provided", "Ok");
             await Options(phone, screen, "G10", "Show on map");
-            await screen.Shows("-- Arrivals  My Stops  [Map]");
-            Assert.Equal("G10", ((App)phone.App).ShowBus.BusNumber);
-            Assert.Equal(-34.924722, ((App)phone.App).ShowBus.BusLat);
-            phone.Loop.Errors.Clear();   // the map's location permission cannot be had on net10.0
+            await phone.Answer("Allow whereDaBus to use this phone's location?", "Allow");
+            var map = await screen.Shows("[line -34.924722,138.619444 to -34.923472,138.603611]");
+            Assert.Contains("1. G10 | (redbus)\n2. F2 Grenfell St | F2 Grenfell St | (stoppin)\n", map);
+            await screen.Do("row 2");
+            await Task.Delay(200);
+            Assert.Empty(phone.Pending);   // pins are not for loading in bus mode
         });
     }
 

@@ -1,7 +1,7 @@
 namespace whereDaBus.Tests;
 
 /// <summary>
-/// Settings, the stop-data update, the map's privacy mode and feedback.
+/// Settings, the stop-data update, the map and feedback.
 /// </summary>
 public class SettingsTests
 {
@@ -34,6 +34,29 @@ public class SettingsTests
             await phone.Answer("\"Privacy Mode\" enabled", "Ok");
             await screen.Shows("-- [Arrivals]");
         }, prefs: [("privacyMode", true)]);
+    }
+
+    [Fact]
+    public void Map_pins_the_stops_within_the_distance_and_loads_a_tapped_one_else_goes_to_Search()
+    {
+        OnPhone.Run(async (phone, screen) =>
+        {
+            await screen.Do("tab Map");
+            await phone.Answer("Allow whereDaBus to use this phone's location?", "Allow");
+            var text = await screen.Shows("[map centre -34.9285,138.6007, radius 500 m]");
+            Assert.Contains("1. 13339 | F2 Grenfell St | (stoppin)", text);
+            Assert.Contains("8. 14106 | D1 Victoria Square | (stoppin)\n9. You | (stickman)", text);
+            Assert.DoesNotContain("H2 Grenfell St", text);   // 1012 m away
+            await screen.Do("row 8");
+            await phone.Answer("'D1 Victoria Square': 'Load Stop' will go to this stop", "Load Stop");
+            await screen.Shows("No live data for 14106");
+        });
+        OnPhone.Run(async (phone, screen) =>
+        {
+            await screen.Do("tab Map");
+            await phone.Answer("Allow whereDaBus to use this phone's location?", "Don't allow");
+            await screen.Shows("-- Arrivals  My Stops  Map  [Search]");
+        });
     }
 
     [Fact]

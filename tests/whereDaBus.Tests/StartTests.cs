@@ -71,7 +71,9 @@ public class StartTests
     public void Tracking_consent_is_asked_on_iOS_start()
     {
         OnPhone.Run(async (phone, screen) =>
-            await PhoneHost.Until(() => ATTrackingManager.TrackingAuthorizationStatus == ATTrackingManagerAuthorizationStatus.Denied),
-            platform: DevicePlatform.iOS);
+        {
+            await phone.Answer("Allow whereDaBus to track your activity", "Allow");
+            Assert.Equal(ATTrackingManagerAuthorizationStatus.Authorized, ATTrackingManager.TrackingAuthorizationStatus);
+        }, platform: DevicePlatform.iOS);
     }
 }
