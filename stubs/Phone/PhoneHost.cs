@@ -33,6 +33,11 @@ public sealed class Dialog(string text, string?[] buttons)
     public string[] Buttons { get; } = buttons.OfType<string>().ToArray();
     internal TaskCompletionSource<string?> Result { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
     public override string ToString() => $"{Text} [{string.Join("/", Buttons)}]";
+
+    /// <summary>
+    /// The button a typed answer names (case ignored), or null.
+    /// </summary>
+    public string? ButtonFor(string answer) => Buttons.FirstOrDefault(b => b.Equals(answer, StringComparison.OrdinalIgnoreCase));
 }
 
 public sealed class PhoneHost(string dataDir, DevicePlatform platform)
@@ -108,8 +113,7 @@ public sealed class PhoneHost(string dataDir, DevicePlatform platform)
     public void Answer(string button)
     {
         var dialog = Pending.FirstOrDefault() ?? throw new InvalidOperationException("no alert on show");
-        var choice = dialog.Buttons.FirstOrDefault(b => b.Equals(button, StringComparison.OrdinalIgnoreCase))
-            ?? throw new ArgumentException($"'{button}' is not a button of {dialog}");
+        var choice = dialog.ButtonFor(button) ?? throw new ArgumentException($"'{button}' is not a button of {dialog}");
         Pending.Remove(dialog);
         dialog.Result.SetResult(choice);
     }

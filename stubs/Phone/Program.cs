@@ -6,9 +6,11 @@ using Microsoft.Maui.Devices;
 using Microsoft.Maui.Devices.Sensors;
 using StandIn;
 
-var data = args.SkipWhile(a => a != "--data").Skip(1).FirstOrDefault() ?? Path.Combine(Environment.CurrentDirectory, ".phone");
+string? Option(string name) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault();
+
+var data = Option("--data") ?? Path.Combine(Environment.CurrentDirectory, ".phone");
 var phone = new PhoneHost(data, args.Contains("--ios") ? DevicePlatform.iOS : DevicePlatform.Android);
-if (args.SkipWhile(a => a != "--at").Skip(1).FirstOrDefault() is string at)
+if (Option("--at") is string at)
 {
     var latLon = at.Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
     phone.Position = new Location(latLon[0], latLon[1]);

@@ -140,9 +140,9 @@ public sealed class Screen(PhoneHost phone)
     public async Task<bool> Do(string line)
     {
         Text();
-        if (phone.Pending.FirstOrDefault()?.Buttons.Any(b => b.Equals(line.Trim(), StringComparison.OrdinalIgnoreCase)) == true)
+        if (phone.Pending.FirstOrDefault()?.ButtonFor(line.Trim()) is string button)
         {
-            phone.Answer(line.Trim());
+            phone.Answer(button);
             return true;
         }
         var words = line.Trim().Split(' ', 2);
