@@ -92,14 +92,6 @@ namespace whereDaBus
             {
                 CancelNotification();
             });
-
-            if (notificationManager != null)
-            {
-                notificationManager.NotificationReceived += (sender, eventArgs) =>
-                {
-                    WeakReferenceMessenger.Default.Send(new RefreshExpiredMessage("expired"));
-                };
-            }
         }
 
         private void RegisterShellEvents()
@@ -151,9 +143,9 @@ namespace whereDaBus
 
         private void SetNotificationForStopArrival(DateTime d)
         {
-            bool notificationNotSet = SetNotificationManagerIfNull();
+            bool notificationManagerSet = SetNotificationManagerIfNull();
 
-            if (app != null && notificationNotSet)
+            if (app != null && notificationManagerSet)
             {
                 string msg = $"{app.AlertRoute} is arriving in ";
 
@@ -175,7 +167,15 @@ namespace whereDaBus
             else
             {
                 notificationManager = Microsoft.Maui.Controls.Application.Current?.Handler?.MauiContext?.Services.GetService<INotificationManagerService>();
-                return false;
+                // The handler is attached when the manager is found, whether in the constructor or later.
+                if (notificationManager != null)
+                {
+                    notificationManager.NotificationReceived += (sender, eventArgs) =>
+                    {
+                        WeakReferenceMessenger.Default.Send(new RefreshExpiredMessage("expired"));
+                    };
+                }
+                return notificationManager != null;
             }
         }
 

@@ -1,9 +1,10 @@
 // Stand-in for the phone that runs the app: it starts MauiProgram's app with no platform, on one
 // UI thread, gives Essentials its OS services (preferences kept in a file in the phone's data
-// folder, app info, device info, connectivity, launcher, file system, the phone's position), plays
-// the OS's location permission and iOS's tracking prompt as alerts, gives each element a no-op
-// handler so alerts and action sheets reach the phone, makes Shell tab pages when they show, and
-// keeps the alerts waiting for an answer.
+// folder, app info, device info, connectivity, launcher, file system, the phone's position, refused
+// without the location permission), plays the OS's location permission and iOS's tracking prompt
+// as alerts, gives each element a no-op handler so alerts and action sheets reach the phone (a view
+// changed off the UI thread throws, as on a phone), makes Shell tab pages when they show, and keeps
+// the alerts waiting for an answer.
 using System.Collections.Concurrent;
 using System.Reflection;
 using CommunityToolkit.Mvvm.Messaging;
@@ -84,8 +85,8 @@ public sealed class PhoneHost(string dataDir, DevicePlatform platform)
         var context = new MauiContext(new HostServices(mauiApp.Services, keyed));
         App = (Application)mauiApp.Services.GetRequiredService<IApplication>();
         Application.Current = App;
-        App.Handler = new NullHandler(context);
-        App.DescendantAdded += (_, e) => { if (e.Element is Microsoft.Maui.Controls.Window or VisualElement && e.Element.Handler is null) e.Element.Handler = new NullHandler(context); };
+        App.Handler = new NullHandler(context, Loop);
+        App.DescendantAdded += (_, e) => { if (e.Element is Microsoft.Maui.Controls.Window or VisualElement && e.Element.Handler is null) e.Element.Handler = new NullHandler(context, Loop); };
         Window = (Window)((IApplication)App).CreateWindow(new ActivationState(context));
         ((IWindow)Window).Created();
         ((IWindow)Window).Activated();
@@ -157,7 +158,8 @@ public sealed class PhoneHost(string dataDir, DevicePlatform platform)
             return Task.FromResult(true);
         }))));
         Set(typeof(FileSystem), Fake.Of<IFileSystem>(("AppDataDirectory", DataDir), ("CacheDirectory", DataDir)));
-        Set(typeof(Geolocation), Fake.Of<IGeolocation>(("GetLocationAsync", (Func<object?[], object?>)(_ => Task.FromResult<Location?>(Position)))));
+        Set(typeof(Geolocation), Fake.Of<IGeolocation>(("GetLocationAsync", (Func<object?[], object?>)(_ => LocationPermission == PermissionStatus.Granted
+            ? Task.FromResult<Location?>(Position) : throw new PermissionException("LocationWhenInUse permission was not granted: Denied")))));
     }
 
     // Essentials' static facades keep their implementation in a private static field, set by internal SetDefault/SetCurrent.
@@ -267,9 +269,10 @@ public sealed class UiLoop : SynchronizationContext, IDispatcher, IDispatcherPro
 }
 
 /// <summary>
-/// No-op handler: gives elements a MauiContext and makes VisualElement.IsPlatformEnabled true.
+/// No-op handler: gives elements a MauiContext and makes VisualElement.IsPlatformEnabled true. As
+/// on a phone, a view changed off the UI thread throws.
 /// </summary>
-public sealed class NullHandler(IMauiContext context) : IViewHandler
+public sealed class NullHandler(IMauiContext context, UiLoop loop) : IViewHandler
 {
     public object? PlatformView { get; } = new();
     public IElement? VirtualView { get; private set; }
@@ -279,7 +282,10 @@ public sealed class NullHandler(IMauiContext context) : IViewHandler
     public object? ContainerView => null;
     public void SetMauiContext(IMauiContext mauiContext) => MauiContext = mauiContext;
     public void SetVirtualView(IElement view) { VirtualView = view; if (view.Handler != this) view.Handler = this; }
-    public void UpdateValue(string property) { }
+    public void UpdateValue(string property)
+    {
+        if (loop.IsDispatchRequired) throw new InvalidOperationException($"{VirtualView?.GetType().Name}.{property} was changed off the UI thread");
+    }
     public void Invoke(string command, object? args = null) { }
     public void DisconnectHandler() => VirtualView = null;
     public Size GetDesiredSize(double w, double h) => Size.Zero;

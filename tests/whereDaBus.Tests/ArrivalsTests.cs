@@ -44,16 +44,39 @@ public class ArrivalsTests
     }
 
     [Fact]
-    public void Punctuality_counts_a_whole_minute_early_but_not_a_whole_minute_late()
+    public void Punctuality_counts_a_whole_minute_early_but_not_a_whole_minute_late_and_follows_a_journey_given_again()
     {
-        using var server = Due(("E1", 10, -1), ("L1", 12, 1), ("L2", 14, 1.5));
+        using var server = Due(("E1", 10, -1), ("L1", 12, 1), ("L2", 14, 1.5), ("J1", 16, 0), ("J1", 21, 5));
         OnPhone.Run(async (phone, screen) =>
         {
             var text = await screen.Shows("L2 |");
             Assert.Matches(@"E1 \|.*1 min early", text);
             Assert.Matches(@"L1 \|.*On time", text);
             Assert.Matches(@"L2 \|.*1 min late", text);
+            Assert.Matches(@"\. J1 \| Somewhere \| \(gps.png\) \| 2\d \| \d\d \| 5 min late\n", text);   // one row, from its later entry
+            Assert.Single(Regex.Matches(text, @"\. J1 \|"));
         }, server: server.BaseUrl);
+    }
+
+    [Fact]
+    public void Arrivals_list_journeys_without_a_reference_or_live_estimate_and_an_empty_delivery_alerts()
+    {
+        var feed = JObject.Parse(new HttpClient().GetStringAsync(OnPhone.Server.BaseUrl + "sirism/SiriStopMonitoring.svc/json/SM?MonitoringRef=13339&PreviewInterval=40").Result);
+        var visits = feed["StopMonitoringDelivery"]![0]!["MonitoredStopVisit"]!;
+        foreach (var visit in visits)
+        {
+            var journey = (JObject)visit["MonitoredVehicleJourney"]!;
+            journey.Remove("FramedVehicleJourneyRef");
+            ((JObject)journey["MonitoredCall"]!).Remove("LatestExpectedArrivalTime");
+        }
+        OnPhone.Run(async (phone, screen) =>
+        {
+            var text = await screen.Shows("Mile End");
+            Assert.Equal(visits.Count(), Regex.Matches(text, @"^\d+\. \w+ \| .* \| On time$", RegexOptions.Multiline).Count);
+        }, server: OnPhone.Answering(feed.ToString()));
+        OnPhone.Run(async (phone, screen) =>
+            await phone.Answer("'No arrivals due': Adelaide metro data feed cannot be contacted", "OK"),
+            server: OnPhone.Answering("{\"StopMonitoringDelivery\":[]}"));
     }
 
     [Fact]

@@ -66,6 +66,31 @@ public static class OnPhone
     }
 
     /// <summary>
+    /// A server on 127.0.0.1 that answers every request with the body, for feed answers that the
+    /// stand-in server never gives; it runs until the tests end.
+    /// </summary>
+    public static string Answering(string body)
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://127.0.0.1:{((System.Net.IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        var listener = new System.Net.HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var context = await listener.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(body));
+                context.Response.Close();
+            }
+        });
+        return url;
+    }
+
+    /// <summary>
     /// A copy of the stand-in server's data with one file replaced, served by a second server.
     /// </summary>
     public static FeedServer ServerWith(string file, string json)

@@ -1,3 +1,5 @@
+using Microsoft.Maui.Controls;
+
 namespace whereDaBus.Tests;
 
 /// <summary>
@@ -56,6 +58,9 @@ public class SettingsTests
             await screen.Do("tab Map");
             await phone.Answer("Allow whereDaBus to use this phone's location?", "Don't allow");
             await screen.Shows("-- Arrivals  My Stops  Map  [Search]");
+            await Task.Delay(200);   // the Map page, once left, goes no further
+            var map = (Views.MapPage)((IShellContentController)phone.Shell.CurrentItem.Items.First(s => s.Title == "Map").CurrentItem).Page;
+            Assert.Empty(map.Pins);
         });
     }
 

@@ -23,7 +23,9 @@ public class StopsTests
             await screen.Do("row 1");
             await screen.Shows("F2 Grenfell St\n13339");
             await screen.Do("tab My Stops");
-            await screen.Do("delete 1");
+            await screen.Do("drag 2 1");   // 11570 is stored first but shown second
+            await screen.Shows("1. 11570 | V2 King William St\n2. 13339 | (am) | F2 Grenfell St\n3. 12150 | G2 Grenfell St\n-- ");
+            await screen.Do("delete 2");
             await phone.Answer("This will delete F2 Grenfell St", "Yes");
             await screen.Shows("1. 11570 | V2 King William St\n2. 12150 | G2 Grenfell St\n-- ");
             Assert.Equal("", ((App)phone.App).AmStop);
@@ -74,6 +76,7 @@ public class StopsTests
     {
         OnPhone.Run(async (phone, screen) =>
         {
+            await screen.Shows("G2 Grenfell St\n12150\n");   // its arrivals, which save it again, have loaded
             await screen.Do("tab Settings");
             await screen.Do("tap Backup");
             await phone.Answer("Backup created", "Ok");
@@ -86,20 +89,28 @@ public class StopsTests
             await phone.Answer("Your saved stops have been restored", "Ok");
             await screen.Do("tab My Stops");
             await screen.Shows("3. 11570 | V2 King William St");
+
+            File.WriteAllText(Path.Combine(phone.DataDir, "whereDaBusStops", "whereDaBusStopBackup.json"), "");
+            await screen.Do("tab Settings");
+            await screen.Do("tap Restore");
+            await phone.Answer("The backup file holds no saved stops", "Ok");
+            Assert.Contains("12150", ((App)phone.App).MySavedStopsAsString);
         }, prefs: [ThreeSaved]);
     }
 
     [Fact]
-    public void Restore_without_a_backup_folder_or_file_says_so()
+    public void Backup_without_saved_stops_and_restore_without_a_backup_folder_or_file_say_so()
     {
         OnPhone.Run(async (phone, screen) =>
         {
+            await phone.Answer("No information was received", "OK");   // no arrivals, so no stop saved
             await screen.Do("tab Settings");
             await screen.Do("tap Restore");
             await phone.Answer("Backup directory does not exist", "Ok");
-            Directory.CreateDirectory(Path.Combine(phone.DataDir, "whereDaBusStops"));
+            await screen.Do("tap Backup");
+            await phone.Answer("You have no saved stops so I cannot create a backup file", "Ok");
             await screen.Do("tap Restore");
             await phone.Answer("There was no backup file found", "Ok");
-        });
+        }, server: "http://127.0.0.1:9/");
     }
 }

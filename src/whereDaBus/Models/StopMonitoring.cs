@@ -1,3 +1,5 @@
+using System.ComponentModel;
+
 namespace whereDaBus.Models {
     /// <summary>
     /// The parts of the SIRI stop-monitoring feed that the Arrivals page reads.
@@ -40,7 +42,11 @@ namespace whereDaBus.Models {
         public VehicleLocation VehicleLocationAtStop { get; set; }
     }
 
-    public class MonitoredVehicleJourney {
+    /// <summary>
+    /// The display values raise PropertyChanged, so a row updated in place by a later poll shows
+    /// its new values.
+    /// </summary>
+    public class MonitoredVehicleJourney : INotifyPropertyChanged {
         public SiriValue LineRef { get; set; }
         public List<SiriValue> DestinationName { get; set; }
         public SiriValue VehicleRef { get; set; }
@@ -50,15 +56,31 @@ namespace whereDaBus.Models {
         public MonitoredCall MonitoredCall { get; set; }
 
         #region display
-        public bool HrsVisible { get; set; }
-        public ArrivalStyle ThisStyle { get; set; }
-        public string GPSImageName { get; set; }
-        public bool SpotterView { get; set; }
-        public string HourUntilArrive { get; set; }
-        public string MinUntilArrive { get; set; }
-        public string SecondsUntilArrive { get; set; }
-        public string LateText { get; set; }
-        public string LateColor { get; set; }
+        public bool HrsVisible { get => _hrsVisible; set { _hrsVisible = value; OnPropertyChanged(nameof(HrsVisible)); } }
+        public ArrivalStyle ThisStyle { get => _thisStyle; set { _thisStyle = value; OnPropertyChanged(nameof(ThisStyle)); } }
+        public string GPSImageName { get => _gpsImageName; set { _gpsImageName = value; OnPropertyChanged(nameof(GPSImageName)); } }
+        public bool SpotterView { get => _spotterView; set { _spotterView = value; OnPropertyChanged(nameof(SpotterView)); } }
+        public string HourUntilArrive { get => _hourUntilArrive; set { _hourUntilArrive = value; OnPropertyChanged(nameof(HourUntilArrive)); } }
+        public string MinUntilArrive { get => _minUntilArrive; set { _minUntilArrive = value; OnPropertyChanged(nameof(MinUntilArrive)); } }
+        public string SecondsUntilArrive { get => _secondsUntilArrive; set { _secondsUntilArrive = value; OnPropertyChanged(nameof(SecondsUntilArrive)); } }
+        public string LateText { get => _lateText; set { _lateText = value; OnPropertyChanged(nameof(LateText)); } }
+        public string LateColor { get => _lateColor; set { _lateColor = value; OnPropertyChanged(nameof(LateColor)); } }
+
+        private bool _hrsVisible;
+        private ArrivalStyle _thisStyle;
+        private string _gpsImageName;
+        private bool _spotterView;
+        private string _hourUntilArrive;
+        private string _minUntilArrive;
+        private string _secondsUntilArrive;
+        private string _lateText;
+        private string _lateColor;
         #endregion
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        protected virtual void OnPropertyChanged(string propertyName) {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
     }
 }

@@ -193,9 +193,10 @@ namespace whereDaBus.ViewModels
                 }
                 string backupFile=Path.Combine(filePath, _backupStopFile);
 
-                File.WriteAllText(backupFile, app?.MySavedStopsAsString);
-                if (File.Exists(backupFile))
+                // Only a list that holds stops is written, so an empty list never replaces a backup.
+                if (JsonConvert.DeserializeObject<MyStopsRoot>(app?.MySavedStopsAsString ?? string.Empty)?.Stops?.Count > 0)
                 {
+                    File.WriteAllText(backupFile, app!.MySavedStopsAsString);
                     await Application.Current.MainPage?.DisplayAlert("Information", "Backup created", "Ok");
                 }
                 else
@@ -226,14 +227,15 @@ namespace whereDaBus.ViewModels
                     if (File.Exists(backupFile) && app != null)
                     {
                         string backupStops = File.ReadAllText(backupFile);
-                        // The stored string is replaced before it is parsed. If parsing then
-                        // throws, the replacement stays and no stop messages are sent.
-                        app.MySavedStopsAsString = backupStops;
 
                         var stopsRoot = JsonConvert.DeserializeObject<MyStopsRoot>(backupStops);
 
-                        if (stopsRoot != null)
+                        // The stored string is replaced only once the backup has parsed into a
+                        // list of stops; an empty or malformed backup leaves the saved stops as
+                        // they are.
+                        if (stopsRoot?.Stops?.Count > 0)
                         {
+                            app.MySavedStopsAsString = backupStops;
                             // Each stop is sent as its own AddStopMessage on the default
                             // messenger, in the order the file lists them.
                             foreach (Stop stop in stopsRoot.Stops)
@@ -241,8 +243,12 @@ namespace whereDaBus.ViewModels
                                 // Send a message for each stop
                                 WeakReferenceMessenger.Default.Send(new AddStopMessage(stop));
                             }
+                            await Application.Current.MainPage?.DisplayAlert("Information", "Your saved stops have been restored", "Ok");
                         }
-                        await Application.Current.MainPage?.DisplayAlert("Information", "Your saved stops have been restored", "Ok");
+                        else
+                        {
+                            await Application.Current.MainPage?.DisplayAlert("Error", "The backup file holds no saved stops, so nothing was restored.", "Ok");
+                        }
                     }
                     else
                     {

@@ -65,7 +65,7 @@ public partial class MapPage : INotifyPropertyChanged
     private async void InitializeAsync()
     {
         DownloadPinData();
-        await CheckAndRequestLocationPermission();
+        if (!await CheckAndRequestLocationPermission()) return;
         _me = await FindMyPos();
         if (_me != null)
         {
@@ -73,7 +73,7 @@ public partial class MapPage : INotifyPropertyChanged
         }
     }
     
-    private async Task<Location> FindMyPos()
+    private async Task<Location?> FindMyPos()
     {
         var myLoc = new Location();
         if (myLoc != null) myLoc = await Geolocation.GetLocationAsync();
@@ -85,9 +85,8 @@ public partial class MapPage : INotifyPropertyChanged
                 return myLoc;
         }
         await Shell.Current.GoToAsync("////SearchStops");
-        // Falls back to a default Location, so the caller always gets a non-null value even after
-        // navigating away.
-        return myLoc ?? new Location();
+        // Null tells the caller not to build the map, as the page has been left.
+        return myLoc;
     }
 
     private void DownloadPinData()
@@ -102,7 +101,7 @@ public partial class MapPage : INotifyPropertyChanged
         }
     }
    
-    private async Task CheckAndRequestLocationPermission()
+    private async Task<bool> CheckAndRequestLocationPermission()
     {
         var status = await Permissions.CheckStatusAsync<Permissions.LocationWhenInUse>();
         if (status != PermissionStatus.Granted)
@@ -114,12 +113,15 @@ public partial class MapPage : INotifyPropertyChanged
             Console.WriteLine("Location permission denied");
             await Shell.Current.GoToAsync("////SearchStops");
         }
+        return status == PermissionStatus.Granted;
     }
     
     private void CreateMap(Location results)
     {
         Distance distance;
         List<MapPin> locations = new List<MapPin>();
+        // A bus line from an earlier visit is taken off before this visit's map is drawn.
+        customMap.MapElements.Clear();
         // Bus mode runs only when a nonzero bus latitude was set; 0 means no tracked bus, so
         // nearby stops are shown instead.
         if (double.TryParse(app.ShowBus.BusLat.ToString(), out var busLocation) && busLocation != 0)

@@ -98,6 +98,7 @@ public partial class SavedStops : ContentPage
         // Remove compares by reference, so it only matches when the message carries the same Stop
         // instance that is in the list.
         MySavedStopsList.Remove(message.Value);
+        NoStopsAlertBlock.Text = MySavedStopsList.Count == 0 ? "You have no saved stops, Tap the search icon in the bottom of the screen to find stops" : "Drag and drop to re-order stops";
         ModifySavedStops(MySavedStopsList);
         stopList.ItemsSource = ReturnSortedList(MySavedStopsList);
     }
@@ -337,8 +338,11 @@ public partial class SavedStops : ContentPage
 
         if (sender is Grid grid && grid.BindingContext is Stop targetStop)
         {
-            // The indexes come from the underlying collection, not from the sorted ItemsSource. If
-            // the two orders differ, the move lands on the collection's order.
+            // The collection is first put in the order on screen, so the indexes are the ones the
+            // user sees.
+            List<Stop> shownStops = ReturnSortedList(MySavedStopsList);
+            for (int i = 0; i < shownStops.Count; i++)
+                MySavedStopsList.Move(MySavedStopsList.IndexOf(shownStops[i]), i);
             int oldIndex = MySavedStopsList.IndexOf(_draggedStop);
             int newIndex = MySavedStopsList.IndexOf(targetStop);
 

@@ -32,34 +32,37 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 			monitoredStop.MonitoredVehicleJourney.VehicleLocation.Items[1] = "NA";
 		}
 		// A default (unset) expected time falls back to the timetabled time, so journeys without a
-		// live estimate still get a countdown.
+		// live estimate still get a countdown and stay listed until that time.
+		if (latestExpectedArrivalTime == default(DateTime))
+		{
+			monitoredStop.MonitoredVehicleJourney.MonitoredCall.LatestExpectedArrivalTime = aimedArrivalTime;
+		}
 		TimeSpan timespan = ((!(latestExpectedArrivalTime != default(DateTime))) ? (aimedArrivalTime - DateTime.Now) : (latestExpectedArrivalTime - DateTime.Now));
 		monitoredStop.MonitoredVehicleJourney.HrsVisible = true;
+		monitoredStop.MonitoredVehicleJourney.ThisStyle = SetMyStyle();
 		UpdateArrivalTimes(monitoredStop.MonitoredVehicleJourney, timespan);
-		monitoredStop.MonitoredVehicleJourney.ThisStyle = ThisStyle;
 		monitoredStop.MonitoredVehicleJourney.GPSImageName = gPSImageName;
 		monitoredStop.MonitoredVehicleJourney.SpotterView = app.SpotterEnabled;
 		string text2 = ((monitoredStop.MonitoredVehicleJourney.LineRef?.Value != null) ? monitoredStop.MonitoredVehicleJourney.LineRef.Value : "");
 		string uniqueId = monitoredStop.MonitoredVehicleJourney.FramedVehicleJourneyRef?.DatedVehicleJourneyRef;
 		// Matching on the dated journey reference lets repeated polls update the existing row in
 		// place instead of adding a duplicate.
-		MonitoredVehicleJourney monitoredVehicleJourney = ArrivalObservableCollection.FirstOrDefault((MonitoredVehicleJourney item) => item.FramedVehicleJourneyRef.DatedVehicleJourneyRef == uniqueId);
+		MonitoredVehicleJourney monitoredVehicleJourney = ArrivalObservableCollection.FirstOrDefault((MonitoredVehicleJourney item) => uniqueId != null && item.FramedVehicleJourneyRef?.DatedVehicleJourneyRef == uniqueId);
 		if (monitoredVehicleJourney != null)
 		{
 			monitoredVehicleJourney.MonitoredCall.LatestExpectedArrivalTime = monitoredStop.MonitoredVehicleJourney.MonitoredCall.LatestExpectedArrivalTime;
 			monitoredVehicleJourney.MonitoredCall.AimedArrivalTime = monitoredStop.MonitoredVehicleJourney.MonitoredCall.AimedArrivalTime;
 			monitoredVehicleJourney.HrsVisible = monitoredStop.MonitoredVehicleJourney.HrsVisible;
 			monitoredVehicleJourney.GPSImageName = gPSImageName;
-			monitoredVehicleJourney.ThisStyle = ThisStyle;
+			monitoredVehicleJourney.ThisStyle = monitoredStop.MonitoredVehicleJourney.ThisStyle;
 			monitoredVehicleJourney.SpotterView = app.SpotterEnabled;
+			UpdateArrivalTimes(monitoredVehicleJourney, timespan);
 		}
 		else if (!Hiddenroutes.Contains(text2))
 		{
 			ArrivalObservableCollection.Add(monitoredStop.MonitoredVehicleJourney);
 		}
-		// Removal is based on the latest expected time only, so a journey whose expected time was
-		// never set (default) is dropped on the first pass even when its aimed time is still
-		// ahead.
+		// Removal is based on the latest expected time, which falls back to the aimed time above.
 		List<MonitoredVehicleJourney> list = ArrivalObservableCollection.Where((MonitoredVehicleJourney item) => !IsStillValid(item)).ToList();
 		foreach (MonitoredVehicleJourney item2 in list)
 		{
@@ -87,22 +90,21 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 			{
 				text = ">1";
 				text2 = "min";
-				// The text size is set on the shared page style, so the last journey processed
-				// decides the size every row uses.
-				ThisStyle.SecTextSize = 14.0;
+				// The text size is set on the row's own style.
+				vehicleJourney.ThisStyle.SecTextSize = 14.0;
 			}
 			else if (timespan.TotalMinutes < 5.0)
 			{
 				text = timespan.Minutes.ToString("0") + ":";
 				text2 = timespan.Seconds.ToString("00");
-				ThisStyle.SecTextSize = 22.0;
+				vehicleJourney.ThisStyle.SecTextSize = 22.0;
 			}
 			else
 			{
 				hourUntilArrive = ((timespan.Hours >0) ? (timespan.Hours.ToString("0") + ":") : "");
 				text = timespan.Minutes.ToString("0");
 				text2 = "min";
-				ThisStyle.SecTextSize = 18.0;
+				vehicleJourney.ThisStyle.SecTextSize = 18.0;
 			}
 		}
 		vehicleJourney.HourUntilArrive = hourUntilArrive;
@@ -340,9 +342,10 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 		}
 		else
 		{
-			// Returning here leaves TimeForNotification set even though no timer was started.
+			// Without a route there is no alarm, so the notification time is cleared before returning.
 			if (routeDetails.LineRef == null || routeDetails.LineRef.Value == null)
 			{
+				app.TimeForNotification = DateTime.MinValue;
 				return;
 			}
 			
@@ -377,8 +380,8 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 	}
 
 	/// <summary>
-	/// Elapsed runs on a thread-pool thread, so the alert is dispatched to the UI thread in
-	/// ShowMessage.
+	/// Elapsed runs on a thread-pool thread, so the banner change and the alert (in ShowMessage)
+	/// are dispatched to the UI thread.
 	/// </summary>
 	private void OnTimerElapsed(object sender, ElapsedEventArgs e)
 	{
@@ -398,7 +401,7 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 			}
 			app.TimeForNotification = DateTime.MinValue;
 			app.NotificationSetAt = DateTime.MinValue;
-			AlertTimerVisibility(false);
+			Dispatcher.Dispatch(() => AlertTimerVisibility(false));
 			ShowMessage();
 		}
 	}

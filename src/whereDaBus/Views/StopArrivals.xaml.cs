@@ -604,7 +604,7 @@ public partial class StopArrivals : ContentPage
 
         // The feed answered, but the first delivery has no visits. This is treated like a
         // transient failure and retried before the no-arrivals message is shown.
-        if (rootObj.StopMonitoringDelivery != null &&
+        if (rootObj.StopMonitoringDelivery != null && rootObj.StopMonitoringDelivery.Count > 0 &&
             rootObj.StopMonitoringDelivery[0]?.MonitoredStopVisit == null)
         {
             if (stopLoadAttempts < 2)

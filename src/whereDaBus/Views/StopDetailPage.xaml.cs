@@ -56,6 +56,7 @@ public partial class StopDetailPage
     private void InitializeStopDetails()
     {
         var numStops = app!.StopsSavedCount;
+        posList.Clear();
         for (var i = 0; i < numStops; i++)
         {
             posList.Add(i + 1);
