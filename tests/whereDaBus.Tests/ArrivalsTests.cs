@@ -61,7 +61,8 @@ public class ArrivalsTests
     [Fact]
     public void Arrivals_list_journeys_without_a_reference_or_live_estimate_and_an_empty_delivery_alerts()
     {
-        var feed = JObject.Parse(new HttpClient().GetStringAsync(OnPhone.Server.BaseUrl + "sirism/SiriStopMonitoring.svc/json/SM?MonitoringRef=13339&PreviewInterval=40").Result);
+        using var server = Due(("N1", 10, 5), ("N2", 20, 0));   // aimed 5 and 20 minutes ahead
+        var feed = JObject.Parse(new HttpClient().GetStringAsync(server.BaseUrl + "sirism/SiriStopMonitoring.svc/json/SM?MonitoringRef=13339&PreviewInterval=40").Result);
         var visits = feed["StopMonitoringDelivery"]![0]!["MonitoredStopVisit"]!;
         foreach (var visit in visits)
         {
@@ -71,8 +72,8 @@ public class ArrivalsTests
         }
         OnPhone.Run(async (phone, screen) =>
         {
-            var text = await screen.Shows("Mile End");
-            Assert.Equal(visits.Count(), Regex.Matches(text, @"^\d+\. \w+ \| .* \| On time$", RegexOptions.Multiline).Count);
+            var text = await screen.Shows("N2 |");
+            Assert.Equal(2, Regex.Matches(text, @"^\d+\. \w+ \| .* \| On time$", RegexOptions.Multiline).Count);
         }, server: OnPhone.Answering(feed.ToString()));
         OnPhone.Run(async (phone, screen) =>
             await phone.Answer("'No arrivals due': Adelaide metro data feed cannot be contacted", "OK"),
