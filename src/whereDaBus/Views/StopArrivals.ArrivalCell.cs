@@ -9,11 +9,11 @@ namespace whereDaBus.Views
 	public partial class StopArrivals : ContentPage
 	{
 		/// <summary>
-		/// Makes one row of the arrivals list from the dl template.
+		/// Makes one row of the arrivals list from the ArrivalCellTemplate.
 		/// </summary>
-		private object CreateArrivalCell() => new dl().LoadDataTemplate();
+		private object CreateArrivalCell() => new ArrivalCellTemplate().LoadDataTemplate();
 
-		private sealed partial class dl
+		private sealed partial class ArrivalCellTemplate
 		{
 			/// <summary>
 			/// Builds one arrival row as a ViewCell; every binding path is resolved against the
@@ -22,8 +22,8 @@ namespace whereDaBus.Views
 			internal object LoadDataTemplate()
 			{
 				var viewCell = new ViewCell();
-				// The name scope lets "loading1" and "loading2" be found by name inside this cell
-				// only, so repeated rows do not clash.
+				// The name scope lets "routeLabel" and "destinationLabel" be found by name inside
+				// this cell only, so repeated rows do not clash.
 				var nameScope = new NameScope();
 				NameScope.SetNameScope(viewCell, nameScope);
 
@@ -43,53 +43,53 @@ namespace whereDaBus.Views
 				grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 				grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
-				var loadingLabel1 = new Label();
-				((INameScope)nameScope).RegisterName("loading1", loadingLabel1);
+				var routeLabel = new Label();
+				((INameScope)nameScope).RegisterName("routeLabel", routeLabel);
 				// StyleId falls back to the registered name only when nothing else has set it.
-				if (loadingLabel1.StyleId == null)
-					loadingLabel1.StyleId = "loading1";
-				Grid.SetColumn(loadingLabel1, 0);
-				Grid.SetRow(loadingLabel1, 0);
-				loadingLabel1.SetBinding(Label.TextProperty, "LineRef.Value");
-				loadingLabel1.TextColor = Colors.Black;
-				loadingLabel1.FontSize = Device.GetNamedSize(NamedSize.Title, typeof(Label));
-				grid.Children.Add(loadingLabel1);
+				if (routeLabel.StyleId == null)
+					routeLabel.StyleId = "routeLabel";
+				Grid.SetColumn(routeLabel, 0);
+				Grid.SetRow(routeLabel, 0);
+				routeLabel.SetBinding(Label.TextProperty, "LineRef.Value");
+				routeLabel.TextColor = Colors.Black;
+				routeLabel.FontSize = Device.GetNamedSize(NamedSize.Title, typeof(Label));
+				grid.Children.Add(routeLabel);
 
-				var loadingLabel2 = new Label();
-				((INameScope)nameScope).RegisterName("loading2", loadingLabel2);
-				if (loadingLabel2.StyleId == null)
-					loadingLabel2.StyleId = "loading2";
-				Grid.SetColumn(loadingLabel2, 0);
-				Grid.SetRow(loadingLabel2, 1);
+				var destinationLabel = new Label();
+				((INameScope)nameScope).RegisterName("destinationLabel", destinationLabel);
+				if (destinationLabel.StyleId == null)
+					destinationLabel.StyleId = "destinationLabel";
+				Grid.SetColumn(destinationLabel, 0);
+				Grid.SetRow(destinationLabel, 1);
 				// Only the first destination name is shown; the binding indexes element 0 of
 				// DestinationName.
-				loadingLabel2.SetBinding(Label.TextProperty, "DestinationName[0].Value");
-				loadingLabel2.TextColor = Colors.Black;
-				loadingLabel2.FontSize = Device.GetNamedSize(NamedSize.Header, typeof(Label));
-				loadingLabel2.LineBreakMode = LineBreakMode.TailTruncation;
-				grid.Children.Add(loadingLabel2);
+				destinationLabel.SetBinding(Label.TextProperty, "DestinationName[0].Value");
+				destinationLabel.TextColor = Colors.Black;
+				destinationLabel.FontSize = Device.GetNamedSize(NamedSize.Header, typeof(Label));
+				destinationLabel.LineBreakMode = LineBreakMode.TailTruncation;
+				grid.Children.Add(destinationLabel);
 
-				var gpsImage1 = new Image();
-				Grid.SetColumn(gpsImage1, 1);
-				Grid.SetRow(gpsImage1, 0);
+				var gpsImage = new Image();
+				Grid.SetColumn(gpsImage, 1);
+				Grid.SetRow(gpsImage, 0);
 				// Both the live-location icon and the lateness badge take their visibility from
 				// ThisStyle.StyleChoice, so they appear and disappear together.
-				gpsImage1.SetBinding(VisualElement.IsVisibleProperty, "ThisStyle.StyleChoice");
-				gpsImage1.SetBinding(Image.SourceProperty, "GPSImageName");
-				gpsImage1.WidthRequest = 32d;
-				gpsImage1.HeightRequest = 32d;
-				grid.Children.Add(gpsImage1);
+				gpsImage.SetBinding(VisualElement.IsVisibleProperty, "ThisStyle.StyleChoice");
+				gpsImage.SetBinding(Image.SourceProperty, "GPSImageName");
+				gpsImage.WidthRequest = 32d;
+				gpsImage.HeightRequest = 32d;
+				grid.Children.Add(gpsImage);
 
-				var vehicleLabel1 = new Label();
-				Grid.SetColumn(vehicleLabel1, 1);
-				Grid.SetRow(vehicleLabel1, 1);
-				vehicleLabel1.SetBinding(Label.TextProperty, "VehicleRef.Value");
+				var vehicleLabel = new Label();
+				Grid.SetColumn(vehicleLabel, 1);
+				Grid.SetRow(vehicleLabel, 1);
+				vehicleLabel.SetBinding(Label.TextProperty, "VehicleRef.Value");
 				// The vehicle number has its own visibility source, SpotterView, independent of
 				// the style.
-				vehicleLabel1.SetBinding(VisualElement.IsVisibleProperty, "SpotterView");
-				vehicleLabel1.TextColor = Colors.DarkBlue;
-				vehicleLabel1.VerticalTextAlignment = TextAlignment.Justify;
-				grid.Children.Add(vehicleLabel1);
+				vehicleLabel.SetBinding(VisualElement.IsVisibleProperty, "SpotterView");
+				vehicleLabel.TextColor = Colors.DarkBlue;
+				vehicleLabel.VerticalTextAlignment = TextAlignment.Justify;
+				grid.Children.Add(vehicleLabel);
 
 				var hourLabel = new Label();
 				Grid.SetColumn(hourLabel, 2);
