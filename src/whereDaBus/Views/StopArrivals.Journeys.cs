@@ -13,14 +13,14 @@ using whereDaBus.Services;
 
 namespace whereDaBus.Views;
 
-public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
+public partial class StopArrivals : ContentPage
 {
 	private void ProcessMonitoredStop(MonitoredStopVisit monitoredStop)
 	{
 		DateTime aimedArrivalTime = monitoredStop.MonitoredVehicleJourney.MonitoredCall.AimedArrivalTime;
 		DateTime latestExpectedArrivalTime = monitoredStop.MonitoredVehicleJourney.MonitoredCall.LatestExpectedArrivalTime;
-		int num = ((monitoredStop.MonitoredVehicleJourney.ConfidenceLevel > 0) ? monitoredStop.MonitoredVehicleJourney.ConfidenceLevel : 0);
-		string gPSImageName = ((num == 1) ? "gps.png" : "nogps.png");
+		int confidenceLevel = (monitoredStop.MonitoredVehicleJourney.ConfidenceLevel > 0) ? monitoredStop.MonitoredVehicleJourney.ConfidenceLevel : 0;
+		string gpsImageName = (confidenceLevel == 1) ? "gps.png" : "nogps.png";
 		// Missing coordinates are replaced with "NA", which the "Show on map" option checks before
 		// opening the map.
 		if (monitoredStop.MonitoredVehicleJourney.VehicleLocation.Items[0] == null)
@@ -37,36 +37,36 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 		{
 			monitoredStop.MonitoredVehicleJourney.MonitoredCall.LatestExpectedArrivalTime = aimedArrivalTime;
 		}
-		TimeSpan timespan = ((!(latestExpectedArrivalTime != default(DateTime))) ? (aimedArrivalTime - DateTime.Now) : (latestExpectedArrivalTime - DateTime.Now));
+		TimeSpan timespan = (latestExpectedArrivalTime == default(DateTime)) ? aimedArrivalTime - DateTime.Now : latestExpectedArrivalTime - DateTime.Now;
 		monitoredStop.MonitoredVehicleJourney.HrsVisible = true;
 		monitoredStop.MonitoredVehicleJourney.ThisStyle = SetMyStyle();
 		UpdateArrivalTimes(monitoredStop.MonitoredVehicleJourney, timespan);
-		monitoredStop.MonitoredVehicleJourney.GPSImageName = gPSImageName;
+		monitoredStop.MonitoredVehicleJourney.GPSImageName = gpsImageName;
 		monitoredStop.MonitoredVehicleJourney.SpotterView = app.SpotterEnabled;
-		string text2 = ((monitoredStop.MonitoredVehicleJourney.LineRef?.Value != null) ? monitoredStop.MonitoredVehicleJourney.LineRef.Value : "");
+		string route = monitoredStop.MonitoredVehicleJourney.LineRef?.Value ?? "";
 		string uniqueId = monitoredStop.MonitoredVehicleJourney.FramedVehicleJourneyRef?.DatedVehicleJourneyRef;
 		// Matching on the dated journey reference lets repeated polls update the existing row in
 		// place instead of adding a duplicate.
-		MonitoredVehicleJourney monitoredVehicleJourney = ArrivalObservableCollection.FirstOrDefault((MonitoredVehicleJourney item) => uniqueId != null && item.FramedVehicleJourneyRef?.DatedVehicleJourneyRef == uniqueId);
-		if (monitoredVehicleJourney != null)
+		MonitoredVehicleJourney shownJourney = ArrivalObservableCollection.FirstOrDefault(item => uniqueId != null && item.FramedVehicleJourneyRef?.DatedVehicleJourneyRef == uniqueId);
+		if (shownJourney != null)
 		{
-			monitoredVehicleJourney.MonitoredCall.LatestExpectedArrivalTime = monitoredStop.MonitoredVehicleJourney.MonitoredCall.LatestExpectedArrivalTime;
-			monitoredVehicleJourney.MonitoredCall.AimedArrivalTime = monitoredStop.MonitoredVehicleJourney.MonitoredCall.AimedArrivalTime;
-			monitoredVehicleJourney.HrsVisible = monitoredStop.MonitoredVehicleJourney.HrsVisible;
-			monitoredVehicleJourney.GPSImageName = gPSImageName;
-			monitoredVehicleJourney.ThisStyle = monitoredStop.MonitoredVehicleJourney.ThisStyle;
-			monitoredVehicleJourney.SpotterView = app.SpotterEnabled;
-			UpdateArrivalTimes(monitoredVehicleJourney, timespan);
+			shownJourney.MonitoredCall.LatestExpectedArrivalTime = monitoredStop.MonitoredVehicleJourney.MonitoredCall.LatestExpectedArrivalTime;
+			shownJourney.MonitoredCall.AimedArrivalTime = monitoredStop.MonitoredVehicleJourney.MonitoredCall.AimedArrivalTime;
+			shownJourney.HrsVisible = monitoredStop.MonitoredVehicleJourney.HrsVisible;
+			shownJourney.GPSImageName = gpsImageName;
+			shownJourney.ThisStyle = monitoredStop.MonitoredVehicleJourney.ThisStyle;
+			shownJourney.SpotterView = app.SpotterEnabled;
+			UpdateArrivalTimes(shownJourney, timespan);
 		}
-		else if (!Hiddenroutes.Contains(text2))
+		else if (!Hiddenroutes.Contains(route))
 		{
 			ArrivalObservableCollection.Add(monitoredStop.MonitoredVehicleJourney);
 		}
 		// Removal is based on the latest expected time, which falls back to the aimed time above.
-		List<MonitoredVehicleJourney> list = ArrivalObservableCollection.Where((MonitoredVehicleJourney item) => !IsStillValid(item)).ToList();
-		foreach (MonitoredVehicleJourney item2 in list)
+		List<MonitoredVehicleJourney> passedJourneys = ArrivalObservableCollection.Where(item => !IsStillValid(item)).ToList();
+		foreach (MonitoredVehicleJourney journey in passedJourneys)
 		{
-			ArrivalObservableCollection.Remove(item2);
+			ArrivalObservableCollection.Remove(journey);
 		}
 	}
 
@@ -79,37 +79,37 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 	{
 		// TimeSpan.Hours is the hour component only, so a gap of a day or more loses whole days
 		// from the display.
-		string hourUntilArrive = ((timespan.Hours >0) ? timespan.Hours.ToString("0") : "");
-		string text = timespan.Minutes.ToString("00");
-		string text2 = timespan.Seconds.ToString("00");
+		string hourUntilArrive = ((timespan.Hours > 0) ? timespan.Hours.ToString("0") : "");
+		string minUntilArrive = timespan.Minutes.ToString("00");
+		string secondsUntilArrive = timespan.Seconds.ToString("00");
 		if (app != null && app.StyleChoiceEnabled)
 		{
 			// In the styled layout, under one minute shows ">1 min", under five shows m:ss, and
 			// anything longer shows whole minutes with an optional hours prefix.
 			if (timespan.TotalMinutes < 1.0)
 			{
-				text = ">1";
-				text2 = "min";
+				minUntilArrive = ">1";
+				secondsUntilArrive = "min";
 				// The text size is set on the row's own style.
 				vehicleJourney.ThisStyle.SecTextSize = 14.0;
 			}
 			else if (timespan.TotalMinutes < 5.0)
 			{
-				text = timespan.Minutes.ToString("0") + ":";
-				text2 = timespan.Seconds.ToString("00");
+				minUntilArrive = timespan.Minutes.ToString("0") + ":";
+				secondsUntilArrive = timespan.Seconds.ToString("00");
 				vehicleJourney.ThisStyle.SecTextSize = 22.0;
 			}
 			else
 			{
-				hourUntilArrive = ((timespan.Hours >0) ? (timespan.Hours.ToString("0") + ":") : "");
-				text = timespan.Minutes.ToString("0");
-				text2 = "min";
+				hourUntilArrive = ((timespan.Hours > 0) ? (timespan.Hours.ToString("0") + ":") : "");
+				minUntilArrive = timespan.Minutes.ToString("0");
+				secondsUntilArrive = "min";
 				vehicleJourney.ThisStyle.SecTextSize = 18.0;
 			}
 		}
 		vehicleJourney.HourUntilArrive = hourUntilArrive;
-		vehicleJourney.MinUntilArrive = text;
-		vehicleJourney.SecondsUntilArrive = text2;
+		vehicleJourney.MinUntilArrive = minUntilArrive;
+		vehicleJourney.SecondsUntilArrive = secondsUntilArrive;
 		// Positive means the latest estimate is before the timetabled time, so the bus is early;
 		// for example aimed 10:05:00 against expected 10:02:30 gives 150 seconds, shown as "2 min
 		// early".
@@ -132,35 +132,32 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 		vehicleJourney.LateColor = lateColor;
 	}
 
-	private void SetLastStop(Stop r)
+	private void SetLastStop(Stop stop)
 	{
 		if (app != null)
 		{
 			app.CurrentStop = new Stop
 			{
-				StopNumber = r.StopNumber,
-				StopName = r.StopName,
-				Lat = r.Lat,
-				Lon = r.Lon,
-				CustomName = r.CustomName,
-				Position = r.Position,
-				AmPmBlank = r.AmPmBlank
+				StopNumber = stop.StopNumber,
+				StopName = stop.StopName,
+				Lat = stop.Lat,
+				Lon = stop.Lon,
+				CustomName = stop.CustomName,
+				Position = stop.Position,
+				AmPmBlank = stop.AmPmBlank
 			};
 			WeakReferenceMessenger.Default.Send(new AddStopMessage(app.CurrentStop));
-			string currentStopJSONString = JsonConvert.SerializeObject(app.CurrentStop);
-			app.CurrentStopJSONString = currentStopJSONString;
+			app.CurrentStopJSONString = JsonConvert.SerializeObject(app.CurrentStop);
 		}
 	}
 
-	private async void NoArrivalsReturned(string s)
+	private async void NoArrivalsReturned(string message)
 	{
 		stopLoadAttempts = 0;
 		TitleStopName.Text = "No live data for " + app.RequestedStop.StopNumber;
 		TitleStopNumber.Text = "← select stop or use search ↗";
 		string URL = "http://www.adelaidemetro.com.au/stops/view/" + app.RequestedStop.StopNumber;
-		string title = "No real-time data";
-		string message = s;
-		if (await DisplayAlert(title, message, "Yes", "Cancel"))
+		if (await DisplayAlert("No real-time data", message, "Yes", "Cancel"))
 		{
 			await Launcher.OpenAsync(new Uri(URL));
 		}
@@ -188,15 +185,14 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 			case "1 min alarm":
 				ReminderAlarm(routeDetails, 1.0);
 				break;
-			case "❌ Cancel reminder alarm":
+			case CANCEL_STRING:
 				AlertTimerCancelQuestion();
 				break;
 			case "Show on map":
 				if (routeDetails.VehicleLocation != null && routeDetails.VehicleLocation.Items != null && (routeDetails.VehicleLocation.Items[0].Equals("NA") || routeDetails.VehicleLocation.Items[1].Equals("NA")))
 				{
-					string str = ((routeDetails.LineRef == null) ? "" : routeDetails.LineRef.Value);
-					string s = str;
-					await DisplayAlert("Sorry!", "The location of " + s + " has not been provided by Adelaide Metro at this time", "Ok");
+					string route = (routeDetails.LineRef == null) ? "" : routeDetails.LineRef.Value;
+					await DisplayAlert("Sorry!", "The location of " + route + " has not been provided by Adelaide Metro at this time", "Ok");
 				}
 				else
 				{
@@ -253,34 +249,23 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 
 	private async void ShowOnMap(MonitoredVehicleJourney routeDetails)
 	{
-		double BusLat = 0.0;
-		double BusLon = 0.0;
-		double result = 0.0;
-		if (double.TryParse(routeDetails.VehicleLocation.Items[0].ToString(), out result))
-		{
-			BusLat = result;
-		}
-		double result2 = 0.0;
-		if (double.TryParse(routeDetails.VehicleLocation.Items[1].ToString(), out result2))
-		{
-			BusLon = result2;
-		}
+		double.TryParse(routeDetails.VehicleLocation.Items[0].ToString(), out double busLat);
+		double.TryParse(routeDetails.VehicleLocation.Items[1].ToString(), out double busLon);
 		// Zero is treated as "no position", which also covers coordinates that failed to parse.
-		if (BusLat == 0.0 || BusLon == 0.0)
+		if (busLat == 0.0 || busLon == 0.0)
 		{
 			await DisplayAlert("Location Error", "The location of this bus has not been provided by Adelaide Metro at this time", "OK");
 			return;
 		}
-		ShowBus showBus = new ShowBus
+		app.ShowBus = new ShowBus
 		{
 			BusNumber = routeDetails.LineRef.Value,
-			BusLat = BusLat,
-			BusLon = BusLon,
+			BusLat = busLat,
+			BusLon = busLon,
 			StopName = routeDetails.MonitoredCall.StopPointName[0].Value,
 			StopLat = Convert.ToDouble(routeDetails.MonitoredCall.VehicleLocationAtStop.Items[0]),
 			StopLon = Convert.ToDouble(routeDetails.MonitoredCall.VehicleLocationAtStop.Items[1])
 		};
-		app.ShowBus = showBus;
 		await Shell.Current.GoToAsync("////MapPage");
 	}
 
@@ -317,7 +302,7 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 		DateTime currentTime = DateTime.Now;
 
 		// Calculate notifyTime by subtracting the warning minutes from the arrival time
-		DateTime arrivalTime = Convert.ToDateTime(routeDetails.MonitoredCall.LatestExpectedArrivalTime);
+		DateTime arrivalTime = routeDetails.MonitoredCall.LatestExpectedArrivalTime;
 
 		// The cast binds before the multiply, so a fractional warning is truncated first: 1.5
 		// minutes becomes 1 * 60 = 60 seconds, not 90.
@@ -438,9 +423,9 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 	{
 		if (app != null)
 		{
-			double num = CalculateSecondsUntilReminder();
+			double secondsUntilReminder = CalculateSecondsUntilReminder();
 			// The cancel prompt only appears while a reminder is still in the future.
-			if (num > 0.0 && await DisplayAlert("Cancel arrival reminder?", "This will cancel the arrival reminder for " + app.AlertRoute + "\n\nAre you sure?", "Yes", "No"))
+			if (secondsUntilReminder > 0.0 && await DisplayAlert("Cancel arrival reminder?", "This will cancel the arrival reminder for " + app.AlertRoute + "\n\nAre you sure?", "Yes", "No"))
 			{
 				if (_timer != null)
 				{
@@ -455,13 +440,13 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 		}
 	}
 
-	private void AlertTimerVisibility(bool b)
+	private void AlertTimerVisibility(bool visible)
 	{
 		if (arrivalGrid == null)
 		{
 			return;
 		}
-		if (b)
+		if (visible)
 		{
 			arrivalGrid.BackgroundColor = Color.FromArgb("#ff0000");
 			return;
@@ -472,19 +457,19 @@ public partial class StopArrivals : global::Microsoft.Maui.Controls.ContentPage
 
 	private List<string> BuildPopupOptions()
 	{
-		List<string> list = new List<string>
+		List<string> cancelOptions = new List<string>
 		{
-			"Hide this route", "Clear filters", "Show on map", "❌ Cancel reminder alarm"
+			"Hide this route", "Clear filters", "Show on map", CANCEL_STRING
 		};
-		List<string> list2 = new List<string> { "Hide this route", "Clear filters", "Show on map", "Set arrival alarm", "1 min alarm" };
+		List<string> setOptions = new List<string> { "Hide this route", "Clear filters", "Show on map", "Set arrival alarm", "1 min alarm" };
 		// A future notification time means an alarm is active, so the menu offers cancelling
 		// instead of setting another alarm.
 		if(app.TimeForNotification > DateTime.Now)
 		{
-			return list;
+			return cancelOptions;
 		}
 		else {
-			return list2;
+			return setOptions;
 		}
 	}
 
