@@ -1,16 +1,7 @@
-using whereDaBus.Services;
-using Plugin.MauiMTAdmob;
-using Plugin.MauiMTAdmob.Controls;
 using Microsoft.Maui.Controls;
+using Plugin.MauiMTAdmob.Controls;
 using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Graphics;
-using whereDaBus.Models;
-using Microsoft.Maui.Platform;
-using Microsoft.Maui.Controls.Platform;
-using System;
-using Microsoft.Maui.Media;
-using Microsoft.Maui.ApplicationModel;
-using System.Dynamic;
 
 namespace whereDaBus.Views;
 public partial class StopArrivals : ContentPage

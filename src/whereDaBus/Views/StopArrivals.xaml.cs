@@ -98,9 +98,9 @@ public partial class StopArrivals : ContentPage
 
             if (arrivalGrid != null)
             {
-                var TapGesturealarmGrid = new TapGestureRecognizer();
-                TapGesturealarmGrid.Tapped += AlarmTimerText_Clicked;
-                arrivalGrid.GestureRecognizers.Add(TapGesturealarmGrid);
+                var arrivalGridTap = new TapGestureRecognizer();
+                arrivalGridTap.Tapped += AlarmTimerText_Clicked;
+                arrivalGrid.GestureRecognizers.Add(arrivalGridTap);
             }
         }
         catch (Exception ex)
@@ -172,13 +172,13 @@ public partial class StopArrivals : ContentPage
             if (app.IsPremiumUser && DeviceInfo.Platform == DevicePlatform.Android)
             {
                 whereDaBusAd.HeightRequest = 0;
-                adRowHeight.Height = (GridLength)0;
+                adRowHeight.Height = 0;
                 whereDaBusAd.IsVisible = false;
             }
             else
             {
                 whereDaBusAd.HeightRequest = 60;
-                adRowHeight.Height = (GridLength)60;
+                adRowHeight.Height = 60;
                 whereDaBusAd.IsVisible = true;
             }
 
@@ -205,7 +205,7 @@ public partial class StopArrivals : ContentPage
         {
             // Progress arrives as a count on a 30-unit scale, matching the 30 sent in
             // StartRefreshMessage; for example, 15 gives 0.5 and 30 gives a full bar.
-            refreshProgressBar.Progress = (double)progress / 30d;
+            refreshProgressBar.Progress = progress / 30d;
         }
     }
 
