@@ -32,10 +32,8 @@ namespace whereDaBus
             }
             catch (Exception ex)
             {
-                var msg1 = $"APPSHELL: Exception message: {ex.Message}";
-                var msg2 = $"APPSHELL: Stack trace: {ex.StackTrace}";
-                Console.WriteLine(msg1);
-                Console.WriteLine(msg2);
+                Console.WriteLine($"APPSHELL: Exception message: {ex.Message}");
+                Console.WriteLine($"APPSHELL: Stack trace: {ex.StackTrace}");
                 if (ex.InnerException != null)
                 {
                     Console.WriteLine($"APPSHELL: Inner exception message: {ex.InnerException.Message}");
@@ -195,10 +193,10 @@ namespace whereDaBus
 
         public void UpdateTitle(string title)
         {
-            var title_ = this.FindByName<Label>("TitleLabel");
-            if (title_ != null)
+            var titleLabel = this.FindByName<Label>("TitleLabel");
+            if (titleLabel != null)
             {
-                title_.Text = title;
+                titleLabel.Text = title;
             }
         }
 

@@ -131,18 +131,18 @@ public partial class MapPage : INotifyPropertyChanged
             Location busLocationLocation = new  Location(app.ShowBus.BusLat, app.ShowBus.BusLon);
             distance = stopLocation.DistanceTo(busLocationLocation);
 
-            var jl = new List<Location>()
+            var busToStop = new List<Location>()
             {
                 busLocationLocation,stopLocation
             };
-            var jp = new Polyline()
+            var busLine = new Polyline()
             {
                 StrokeColor = Colors.Blue,
                 StrokeWidth = 5
             };
-            foreach (var location in jl)
+            foreach (var location in busToStop)
             {
-                jp.Geopath.Add(location);
+                busLine.Geopath.Add(location);
             }
 
             locations.Add(new MapPin(MapPinClicked){Position = busLocationLocation, 
@@ -150,7 +150,7 @@ public partial class MapPage : INotifyPropertyChanged
             locations.Add(new MapPin(MapPinClicked){Position = stopLocation, 
                 StopNumber = app.ShowBus.StopName, StopName = app.ShowBus.StopName, IconSrc="stoppin"});
             Pins = locations;
-            customMap.MapElements.Add(jp);
+            customMap.MapElements.Add(busLine);
             // The radius equals the bus-to-stop distance, so with the view centred on the stop the
             // bus sits near the edge.
             customMap.MoveToRegion (MapSpan.FromCenterAndRadius(stopLocation, distance));

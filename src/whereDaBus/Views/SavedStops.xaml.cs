@@ -138,7 +138,7 @@ public partial class SavedStops : ContentPage
         sortedList.Add(thisStop);
         sortedList = sortedList.OrderBy(s=>s.Position).ToList();
         //Add the 0 stops sorted by when they were added.
-        int maxPosition = sortedList.Max(s => s.Position) + 1; ;
+        int maxPosition = sortedList.Max(s => s.Position) + 1;
         foreach (Stop s in zeroStops)
             s.Position = maxPosition++;
         MySavedStopsList.Clear();
@@ -289,8 +289,8 @@ public partial class SavedStops : ContentPage
         {
             if (button.CommandParameter is Stop thisStop)
             {
-                ((App)Application.Current).StopToEdit = thisStop;
-                await (appShell as AppShell).LoadEditPage(thisStop);
+                app.StopToEdit = thisStop;
+                await appShell.LoadEditPage(thisStop);
             }
         }
     }

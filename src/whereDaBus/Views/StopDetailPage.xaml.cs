@@ -21,7 +21,7 @@ public partial class StopDetailPage
     protected override void OnAppearing()
     {
         base.OnAppearing();
-        stop = ((App)Application.Current).StopToEdit;
+        stop = app!.StopToEdit;
         if (stop != null)
         {
             BindingContext = stop;
@@ -93,7 +93,7 @@ public partial class StopDetailPage
             AmPmBlank = AmPmDropListValue.ToLower()
         };
 
-        ((App)Application.Current).StopToEdit = newStop;
+        app!.StopToEdit = newStop;
 
         if (AmPmDropListValue.Equals("AM", StringComparison.CurrentCultureIgnoreCase) && app!.AmStop != null)
             app!.AmStop = newStop.StopNumber;
